@@ -26,8 +26,12 @@ static class DiscordStub
         byte[] header=Read(pipe,8);
         int opcode=BitConverter.ToInt32(header,0);
         string json=Encoding.UTF8.GetString(Read(pipe,BitConverter.ToInt32(header,4)));
-        if(opcode==3)Write(pipe,4,json);
-        if(opcode!=0&&opcode!=1)return opcode==3;
+        if(opcode==3)
+        {
+            Write(pipe,4,json);
+            return true;
+        }
+        if(opcode!=0&&opcode!=1)return false;
         var request=(JsonObject)JsonValue.Parse(json);
         if(opcode==0)
         {

@@ -15,7 +15,8 @@ public class DiscordPresenceTests
             Assert.False(await disabled.SetAsync("Nascosto","Nascosto",1,"fentarix","Fentarix","Entra","https://discord.gg/x"));
         }
         using var presence=new DiscordPresence("123",prefix);
-        Assert.True(await presence.SetAsync("Nel mondo di Fentarix","In esplorazione",1796958070,"fentarix","Fentarix","Entra","https://discord.gg/x"));
+        Task<bool> Send(string url)=>presence.SetAsync("Nel mondo di Fentarix","In esplorazione",1796958070,"fentarix","Fentarix","Entra",url);
+        Assert.True(await Send("https://discord.gg/x"));
         var activity=JsonDocument.Parse(discord.Next()).RootElement;
         var button=activity.GetProperty("buttons")[0];
         Assert.Equal("Nel mondo di Fentarix|In esplorazione|1796958070|fentarix|Fentarix|Entra|https://discord.gg/x",string.Join("|",
@@ -23,11 +24,11 @@ public class DiscordPresenceTests
             activity.GetProperty("assets").GetProperty("large_image"),activity.GetProperty("assets").GetProperty("large_text"),
             button.GetProperty("label"),button.GetProperty("url")));
 
-        Assert.False(await presence.SetAsync("Nel mondo di Fentarix","In esplorazione",1796958070,"fentarix","Fentarix","Entra","ftp://discord.gg/x"));
+        Assert.False(await Send("ftp://discord.gg/x"));
         Assert.Contains("Discord activity rejected",File.ReadAllText(Path.Combine(root,"data","Fentarix","logs","launcher.log")));
         discord.Next();
 
-        Assert.True(await presence.SetAsync("Nel mondo di Fentarix","In esplorazione",1796958070,"fentarix","Fentarix","Entra","https://discord.gg/x"));
+        Assert.True(await Send("https://discord.gg/x"));
         discord.Next();
         await presence.ClearAsync();
         Assert.Equal("null",discord.Next());
