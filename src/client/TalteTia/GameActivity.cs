@@ -92,7 +92,7 @@ internal sealed class GameActivity
                     break;
                 case "playing":
                     string place=root.TryGetProperty("map",out JsonElement map)?map.GetString()??"none":"none";
-                    line=place switch
+                    string location=place switch
                     {
                         "hogsmeade"=>"a Hogsmeade",
                         "hogwarts"=>"a Hogwarts",
@@ -101,11 +101,10 @@ internal sealed class GameActivity
                         "sanctuary"=>"nel vivaio",
                         _=>"nel mondo di Fentarix"
                     };
-                    string name=(root.TryGetProperty("characterName",out JsonElement character)?character.GetString()??"":"")
-                        .Split(default(char[]),StringSplitOptions.RemoveEmptyEntries)
-                        is var parts?string.Join(" ",parts):"";
+                    string name=string.Join(" ",(root.TryGetProperty("characterName",out JsonElement character)?character.GetString()??"":"")
+                        .Split(default(char[]),StringSplitOptions.RemoveEmptyEntries));
                     if(name.Length>100)name=name[..100];
-                    Set("Hogwarts Legacy Roleplay",name.Length>0?name+" "+line:char.ToUpperInvariant(line[0])+line[1..]);
+                    Set("Hogwarts Legacy Roleplay",name.Length>0?name+" "+location:char.ToUpperInvariant(location[0])+location[1..]);
                     break;
             }
         }
