@@ -16,22 +16,22 @@ internal sealed class DiscordPresence:IDisposable
     {
         for(int index=0;index<10;index++)
         {
-            NamedPipeClientStream? p=null;
+            NamedPipeClientStream? pipe=null;
             try
             {
-                p=new NamedPipeClientStream(".",_pipePrefix+index,PipeDirection.InOut,PipeOptions.Asynchronous);
-                using var done=new CancellationTokenSource(700);
-                await p.ConnectAsync(done.Token);
-                _pipe=p;
+                pipe=new NamedPipeClientStream(".",_pipePrefix+index,PipeDirection.InOut,PipeOptions.Asynchronous);
+                using var timeout=new CancellationTokenSource(700);
+                await pipe.ConnectAsync(timeout.Token);
+                _pipe=pipe;
                 await WriteAsync(0,JsonSerializer.Serialize(new{v=1,client_id=_appId}));
                 var response=await ReadAsync();
                 using var doc=JsonDocument.Parse(response.json);
-                if(response.opcode==1 && doc.RootElement.TryGetProperty("evt",out var e) && e.GetString()=="READY") return true;
+                if(response.opcode==1 && doc.RootElement.TryGetProperty("evt",out var evt) && evt.GetString()=="READY") return true;
                 LauncherLog.Write("Discord handshake was rejected");
             }
             catch{}
-            p?.Dispose();
-            _pipe=null;p=null;
+            pipe?.Dispose();
+            _pipe=null;
         }
         return false;
     }
@@ -47,14 +47,14 @@ internal sealed class DiscordPresence:IDisposable
     }
     private async Task<(int opcode,string json)> ReadAsync()
     {
-        using var done=new CancellationTokenSource(3000);
+        using var timeout=new CancellationTokenSource(3000);
         byte[] header=new byte[8];
-        await ReadFullyAsync(header,done.Token);
+        await ReadFullyAsync(header,timeout.Token);
         int opcode=BitConverter.ToInt32(header,0);
         int length=BitConverter.ToInt32(header,4);
         if(length<0||length>1000000)throw new InvalidDataException("Risposta Discord non valida");
         byte[] body=new byte[length];
-        await ReadFullyAsync(body,done.Token);
+        await ReadFullyAsync(body,timeout.Token);
         return (opcode,Encoding.UTF8.GetString(body));
     }
     private async Task ReadFullyAsync(byte[] buffer,CancellationToken token)
